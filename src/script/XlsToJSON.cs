@@ -119,6 +119,18 @@ namespace XLS2csv
             {
                 Directory.CreateDirectory(dirs);
             }
+            if (filename.EndsWith(".json"))
+            {
+                txt = toJSON(txt);
+            }
+            else if (filename.EndsWith(".cs"))
+            {
+                txt = toCS(txt, Path.GetFileNameWithoutExtension(filename));
+            }
+            else if (filename.EndsWith(".as"))
+            {
+                txt = toAS(txt, Path.GetFileNameWithoutExtension(filename));
+            }
             FileStream stream = File.Create(filename);
             byte[] bytes = Encoding.UTF8.GetBytes(txt);
             stream.Write(bytes, 0, bytes.Length);
