@@ -72,6 +72,19 @@ public class ProgramTests
             "#102\t废弃\t0\t0\t0\t2\t1\t\r\n" +
             "103\t巨龙\t5000\t3.25\t1\t7,8\t2\t\r\n",
             GenCSV(Sample("Monster.xls"), "Monster.txt"));
+
+        // A target with no folder part is written in the current folder.
+        string old = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(outDir);
+        try
+        {
+            Call("genCSV", Sample("Monster.xls"), "Here.txt");
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(old);
+        }
+        Assert.True(File.Exists(Path.Combine(outDir, "Here.txt")));
     }
 
     [Fact]
@@ -108,6 +121,7 @@ public class ProgramTests
         Assert.Equal(new ArrayList { 3L, 4L, 5L }, (ArrayList)second["drops"]);
         Assert.Equal(false, ((Hashtable)table["1"])["stack"]);
         Assert.Equal("", JSON.Decode(""));
+        Assert.Null(JSON.Decode("null"));
         var typed = (Dictionary<int, Item>)JSON.Decode(json, typeof(Dictionary<int, Item>));
         Assert.Equal(new[] { 1, 2 }, typed[1].drops);
     }

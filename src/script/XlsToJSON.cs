@@ -115,7 +115,7 @@ namespace XLS2csv
         static void genCode(string txt, string filename)
         {
             string dirs = Path.GetDirectoryName(filename);
-            if (!Directory.Exists(dirs))
+            if (dirs != "" && !Directory.Exists(dirs))
             {
                 Directory.CreateDirectory(dirs);
             }
