@@ -16,7 +16,7 @@ namespace XLS2csv
                 return "";
             }
             object obj = JsonConvert.DeserializeObject(json);
-            if (obj != null && (obj.GetType() == typeof(string) || obj.GetType() == typeof(string)))
+            if (obj != null && obj.GetType() == typeof(string))
             {
                 obj = JsonConvert.DeserializeObject(obj.ToString());
             }
