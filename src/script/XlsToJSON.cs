@@ -142,17 +142,17 @@ namespace XLS2csv
         {
             string[] strList = txt.Split(new string[] { "\r\n" }, StringSplitOptions.None);
             string[] descList = strList[0].Split('\t');
-            string[] typesList = strList[1].Split('\t');
-            int renderColumnLength = typesList.Length;
-            for (int i = 0; i < typesList.Length; i++)
+            string[] namesList = strList[1].Split('\t');
+            int renderColumnLength = namesList.Length;
+            for (int i = 0; i < namesList.Length; i++)
             {
-                if (typesList[i] == "")
+                if (namesList[i] == "")
                 {
                     renderColumnLength = i;
                     break;
                 }
             }
-            string[] dataList = strList[2].Split('\t');
+            string[] typesList = strList[2].Split('\t');
             string code = "using System.Collections.Generic;\rusing System.Collections;\rusing GameLib.game;\rusing GameLib.data.Enum;\rusing GameLib.game.entity;\r";
             code += "namespace data.temple{\r";
             code += "\tpublic class " + className + "{\r";
@@ -161,7 +161,7 @@ namespace XLS2csv
                 code += "\t\t/**\r";
                 code += "\t\t* " + descList[i] + "\r";
                 code += "\t\t*/\r";
-                code += "\t\tpublic " + dataList[i] + " " + typesList[i] + ";\r";
+                code += "\t\tpublic " + typesList[i] + " " + namesList[i] + ";\r";
             }
             code += "\t\tstatic public Dictionary<string, " + className + "> temples=new Dictionary<string," + className + ">();\r";
             code += "\t\tstatic public void initdata(Hashtable table){\r";
@@ -172,7 +172,7 @@ namespace XLS2csv
             code += "\t\t\t\tHashtable tb = de.Value as Hashtable;\r";
             for (int i = 0; i < renderColumnLength; i++)
             {
-                code += "\t\t\t\ttp." + typesList[i] + "=(" + dataList[i] + ")tb[\"" + typesList[i] + "\"];\r";
+                code += "\t\t\t\ttp." + namesList[i] + "=(" + typesList[i] + ")tb[\"" + namesList[i] + "\"];\r";
             }
             code += "\t\t\t}catch(System.Exception ee){\r\t\t\t\tLOG.log(ee);\r\t\t\t}\r";
             code += "\t\t\t}\r";
@@ -185,17 +185,17 @@ namespace XLS2csv
         {
             string[] strList = txt.Split(new string[] { "\r\n" }, StringSplitOptions.None);
             string[] descList = strList[0].Split('\t');
-            string[] typesList = strList[1].Split('\t');
-            int renderColumnLength = typesList.Length;
-            for (int i = 0; i < typesList.Length; i++)
+            string[] namesList = strList[1].Split('\t');
+            int renderColumnLength = namesList.Length;
+            for (int i = 0; i < namesList.Length; i++)
             {
-                if (typesList[i] == "")
+                if (namesList[i] == "")
                 {
                     renderColumnLength = i;
                     break;
                 }
             }
-            string[] dataList = strList[2].Split('\t');
+            string[] typesList = strList[2].Split('\t');
             string code = "package data.temple{\r";
             code += "\timport data.enum.*;\r";
             code += "\tpublic class " + className + "{\r";
@@ -221,15 +221,15 @@ namespace XLS2csv
                 code += "\t\t/**\r";
                 code += "\t\t* " + descList[i] + "\r";
                 code += "\t\t*/\r";
-                string type = dataList[i];
+                string type = typesList[i];
                 if (type.IndexOf("[") > 0)
                 {
                     type = type.Substring(0, type.IndexOf("["));
-                    code += "\t\tpublic var " + typesList[i] + ":Array;\r";
+                    code += "\t\tpublic var " + namesList[i] + ":Array;\r";
                 }else if(types.ContainsKey(type)){
-                    code += "\t\tpublic var " + typesList[i] + ":"+types[type]+";\r";
+                    code += "\t\tpublic var " + namesList[i] + ":"+types[type]+";\r";
                 }else{
-                    code += "\t\tpublic var " + typesList[i] + ":int;\r";
+                    code += "\t\tpublic var " + namesList[i] + ":int;\r";
                 }
             }
             code += "\t}\r";
@@ -241,17 +241,17 @@ namespace XLS2csv
             string[] strList = txt.Split(new string[] { "\r\n" }, StringSplitOptions.None);
             int i;
             var titleMap = new Dictionary<string, int>();
-            string[] descList = strList[1].Trim().Split('\t');
-            for (i = 0; i < descList.Length; i++)
+            string[] namesList = strList[1].Trim().Split('\t');
+            for (i = 0; i < namesList.Length; i++)
             {
-                if (descList[i].Length==0)
+                if (namesList[i].Length==0)
                 {
                     break;
                 }
-                if(descList[i]=="référence "){
+                if(namesList[i]=="référence "){
                     continue;
                 }
-                titleMap.Add(descList[i], i);
+                titleMap.Add(namesList[i], i);
             }
 
             string[] typesList = strList[2].Trim().Split('\t');
