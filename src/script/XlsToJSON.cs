@@ -265,7 +265,7 @@ namespace XLS2csv
                     continue;
                 }
                 
-                var root2 = new Hashtable();
+                var row = new Hashtable();
                 foreach (KeyValuePair<string, int> entry in titleMap)
                 {
                     string type = typesList[entry.Value];
@@ -283,7 +283,7 @@ namespace XLS2csv
                                     {
                                         doubleArry[ii] = double.Parse(str[ii]);
                                     }
-                                    root2.Add(entry.Key, doubleArry);
+                                    row.Add(entry.Key, doubleArry);
                                     break;
                                 case "float":
                                     string[] str1 = colums[entry.Value].Split(',');
@@ -292,7 +292,7 @@ namespace XLS2csv
                                     {
                                         floatArry[iii] = float.Parse(str1[iii]);
                                     }
-                                    root2.Add(entry.Key, floatArry);
+                                    row.Add(entry.Key, floatArry);
                                     break;
                                 case "int":
                                     string[] str2 = colums[entry.Value].Split(',');
@@ -301,7 +301,7 @@ namespace XLS2csv
                                     {
                                         intArry[iii] = int.Parse(str2[iii]);
                                     }
-                                    root2.Add(entry.Key, intArry);
+                                    row.Add(entry.Key, intArry);
                                     break;
                                 case "bool":
                                     string[] str3 = colums[entry.Value].Split(',');
@@ -314,11 +314,11 @@ namespace XLS2csv
                                             boolArry[iii] = true;
                                         }
                                     }
-                                    root2.Add(entry.Key, boolArry);
+                                    row.Add(entry.Key, boolArry);
                                     break;
                                 case "string":
                                     string[] str4 = colums[entry.Value].Split(',');
-                                    root2.Add(entry.Key, str4);
+                                    row.Add(entry.Key, str4);
                                     break;
                                 default:
                                     throw new Exception("不支持。。。。枚举数组");
@@ -330,36 +330,36 @@ namespace XLS2csv
                             {
                                 case "float":
                                     if(colums[entry.Value]==""){
-                                        root2.Add(entry.Key,0);
+                                        row.Add(entry.Key,0);
                                     }else{
-                                        root2.Add(entry.Key, float.Parse(colums[entry.Value]));
+                                        row.Add(entry.Key, float.Parse(colums[entry.Value]));
                                     }
                                     break;
                                 case "double":
-                                    root2.Add(entry.Key, double.Parse(colums[entry.Value]));
+                                    row.Add(entry.Key, double.Parse(colums[entry.Value]));
                                     break;
                                 case "int":
                                     if (colums[entry.Value]==""||colums[entry.Value]==" ")
                                     {
-                                        root2.Add(entry.Key, 0);
+                                        row.Add(entry.Key, 0);
                                     }
                                     else
                                     {
-                                        root2.Add(entry.Key, int.Parse(colums[entry.Value]));
+                                        row.Add(entry.Key, int.Parse(colums[entry.Value]));
                                     }
                                     break;
                                 case "bool":
                                     if (colums[entry.Value]=="0")
                                     {
-                                        root2.Add(entry.Key, false);
+                                        row.Add(entry.Key, false);
                                     }
                                     else
                                     {
-                                        root2.Add(entry.Key, true);
+                                        row.Add(entry.Key, true);
                                     }
                                     break;
                                 case "string":
-                                    root2.Add(entry.Key, colums[entry.Value]);
+                                    row.Add(entry.Key, colums[entry.Value]);
                                     break;
                                 default:
                                     throw new Exception("不支持。。。。枚举数组");
@@ -373,15 +373,15 @@ namespace XLS2csv
                         Console.WriteLine("所在单元格:" + entry.Value + ">>>>>>>" + colums[entry.Value]);
                     }
                 }
-                if (root2.Contains("id"))
+                if (row.Contains("id"))
                 {
-                    if (root.ContainsKey(root2["id"]))
+                    if (root.ContainsKey(row["id"]))
                     {
-                        Console.WriteLine("警告ID重复:" + root2["id"]);
+                        Console.WriteLine("警告ID重复:" + row["id"]);
                     }
                     else
                     {
-                        root.Add(root2["id"], root2);
+                        root.Add(row["id"], row);
                     }
                 }
                 else
@@ -392,7 +392,7 @@ namespace XLS2csv
                     }
                     else
                     {
-                        root.Add(colums[0], root2);
+                        root.Add(colums[0], row);
                     }
                 }
             }
